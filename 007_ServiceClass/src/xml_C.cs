@@ -1,0 +1,29 @@
+using System.Xml;
+
+namespace ServiceClass
+{
+    class xml_C
+    {
+        public static string GetXmlData(string NodeData)
+        {
+            string value;
+            XmlDocument XD = new XmlDocument();
+            XD.XmlResolver = null;
+            // The config.xml path is relative, so it resolves against the current working
+            // directory and not the executable folder. The XmlResolver set to null stops external
+            // entities from being resolved.
+            XD.Load("config.xml");
+            value = XD.SelectSingleNode(NodeData).InnerText;
+            return value;
+        }
+
+        public static void SaveXMLData(string NodeData, string Data)
+        {
+            XmlDocument XD = new XmlDocument();
+            XD.XmlResolver = null;
+            XD.Load("config.xml");
+            XD.SelectSingleNode(NodeData).InnerText = Data;
+            XD.Save("config.xml");
+        }
+    }
+}
