@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections;
 using System.Security.Cryptography;
-using SecureMailLib.client;
 using SecureMailLib.configuration;
 using SecureMailLib.encryption;
 using SecureMailLib.ReportMetaParsers;
