@@ -17,6 +17,7 @@ namespace Updater
         public static readonly HttpClient client = new HttpClient();
         private AvailableUpdate _update;
         private readonly string _user;
+        private readonly string _updateURL;
 
         private ILog log = LogManager.GetLogger(typeof(UpdateChecker));
 
@@ -50,6 +51,7 @@ namespace Updater
                 WebRequest.DefaultWebProxy.Credentials = CredentialCache.DefaultNetworkCredentials;
 
             _user = (string)SettingsFile["Username"];
+            _updateURL = (string)SettingsFile["UpdateURL"] ?? "https://updatehost.example/update/api/dotnet/";
         }
 
         public async Task UploadLog()
@@ -72,7 +74,7 @@ namespace Updater
             var content = new StringContent(JsonConvert.SerializeObject(res),
                                             Encoding.UTF8, "application/json");
 
-            await client.PostAsync("https://updatehost.example/update/api/dotnet/" + this._user + "/log", content).ConfigureAwait(false);
+            await client.PostAsync(_updateURL + this._user + "/log", content).ConfigureAwait(false);
             log.Info("Successfully uploaded log file");
         }
 
@@ -84,7 +86,7 @@ namespace Updater
                 return;
             }
             log.Info("Checking For Updates for Dotnet User " + _user);
-            HttpResponseMessage response = await client.GetAsync("https://updatehost.example/update/api/dotnet/" + this._user).ConfigureAwait(false);
+            HttpResponseMessage response = await client.GetAsync(_updateURL + this._user).ConfigureAwait(false);
             if (response.StatusCode != HttpStatusCode.OK)
             {
                 log.Info("No update found for " + _user);

@@ -212,6 +212,7 @@ namespace SecureMailLib.sessions
                 String lSavePath = (String)mSettingsFile["SavePath_" + lUsername] ?? (String)mSettingsFile["SavePath"];
 
                 String lHL7AckDir = (String)mSettingsFile["HL7AckDir"];
+                String lHttPopURL = (String)mSettingsFile["HttPopURL"] ?? SecureInfo.HTTPOP_URL;
                 String lMulitpleUsers = (String)mSettingsFile["MultipleUsers"];
                 MultiUserParser lMultiParser = null;
 
@@ -272,7 +273,7 @@ namespace SecureMailLib.sessions
                 //Start the HTTPOP sessions
 
                 //Main user first
-                this.httpPopSessions.Add(new HttpopSession(SecureInfo.HTTPOP_URL, lUsername, lPassword, lBaseDir, lSavePath, lHL7AckDir, lSequenceNum, mSettingsFile));
+                this.httpPopSessions.Add(new HttpopSession(lHttPopURL, lUsername, lPassword, lBaseDir, lSavePath, lHL7AckDir, lSequenceNum, mSettingsFile));
 
                 // If multiple users active
                 if (lMultiParser != null)
@@ -308,7 +309,7 @@ namespace SecureMailLib.sessions
                             lLoopSequence = 0;
                         }
                         
-                        this.httpPopSessions.Add(new HttpopSession(SecureInfo.HTTPOP_URL, lLoopUser, lLoopPass, lBaseDir, lLoopSavePath, lHL7AckDir, lLoopSequence, mSettingsFile));
+                        this.httpPopSessions.Add(new HttpopSession(lHttPopURL, lLoopUser, lLoopPass, lBaseDir, lLoopSavePath, lHL7AckDir, lLoopSequence, mSettingsFile));
 
                     }
                 }
