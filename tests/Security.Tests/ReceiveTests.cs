@@ -36,7 +36,7 @@ namespace Security.Tests
                 var sequence = new SettingsFile(env.SequenceCfg);
                 sequence.Load();
                 Assert.Equal("101", sequence["SequenceNumber_alice"]);
-                Assert.Equal("201", sequence["SequenceNumber_bob"]);
+                Assert.Equal("202", sequence["SequenceNumber_bob"]);
                 Assert.Empty(Directory.GetFiles(env.ServerPath("mailbox", "alice")));
                 Assert.Empty(Directory.GetFiles(env.ServerPath("mailbox", "bob")));
                 Assert.True(File.Exists(env.ServerPath("bounced", "alice", "3")));
@@ -85,7 +85,7 @@ namespace Security.Tests
                 Assert.True(session.DownloadMessages(0, true).Result);
                 Assert.Equal(0, session.GetRemainingReportCount());
                 Assert.Contains("Download error: Invalid username or password", File.ReadAllText(env.InstallPath("error_service.log")));
-                Assert.Equal(2, Directory.GetFiles(env.ServerPath("mailbox", "alice")).Length);
+                Assert.Equal(4, Directory.GetFiles(env.ServerPath("mailbox", "alice")).Length);
             }
         }
 
@@ -149,13 +149,17 @@ namespace Security.Tests
             session.Subject("4", "Who am I");
             session.Subject("5", "Holiday opening hours");
             session.Subject("6", "Disable this client");
+            Assert.True(session.IsDisabled());
+            session.Subject("7", "Enable this client");
 
             Assert.Equal(3, session.GetRemainingReportCount());
             Assert.True(session.ToDelete("4"));
             Assert.True(session.Bounced("5"));
             Assert.False(session.Bounced("1"));
             Assert.True(session.ToDelete("6"));
-            Assert.True(session.IsDisabled());
+            Assert.True(session.ToDelete("7"));
+            Assert.False(session.Bounced("7"));
+            Assert.False(session.IsDisabled());
         }
 
         [Fact]

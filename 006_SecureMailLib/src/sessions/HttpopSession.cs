@@ -334,7 +334,7 @@ namespace SecureMailLib.sessions
 					string stMessageSubject = "PGP Encrypted HL7 Message";
 					// The last extension is dropped, e.g. "ORU123.hl7" gives "ORU123".
 					string stMessageFilename = Path.GetFileName (file).Substring (0,Path.GetFileName (file).LastIndexOf (".", StringComparison.Ordinal));
-					string stTimeStamp = default(DateTime).ToString("yyyyMMddHHmmssSS");
+					string stTimeStamp = DateTime.Now.ToString("yyyyMMddHHmmssSS");
                     string stMessageID = "~R." + stMessageFilename + "." + stTimeStamp;
 
                     UpdateOutput (1, "Receiving public key for " + stRadiologyProvider);
@@ -551,8 +551,8 @@ namespace SecureMailLib.sessions
         
 		public async Task<bool> DownloadMessages(int batchSize, bool firstBatch)
 		{
-		    // When disabled, the flag is saved as "1" and the method returns false, but only if
-		    // the stored value was not already "1".
+		    // When disabled, the method returns false; the flag is saved as "1" only if the stored
+		    // value was not already "1".
 		    if (disabled)
 		    {
                 UpdateOutput(0, "This client has been marked as disabled and will not download results");
@@ -570,8 +570,8 @@ namespace SecureMailLib.sessions
                     {
                         LogError(e.ToString());
                     }
-                    return false;
                 }
+                return false;
             }
 
             // A stored "1" that reaches this point is reset to "0" and saved before downloading

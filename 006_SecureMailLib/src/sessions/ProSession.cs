@@ -783,7 +783,7 @@ namespace SecureMailLib.sessions
                         }
                         else
                         {
-                            if (subject.ToLower().StartsWith(SecureInfo.DISABLE_SUBJECT))
+                            if (subject.ToLower().StartsWith(SecureInfo.ENABLE_SUBJECT))
                             {
 
                                 UpdateOutput(0, messageNumber + " is a Enable Message");

@@ -92,7 +92,7 @@ namespace SecureMailLib.sessions
         {
             foreach (HttpopSession lThread in httpPopSessions)
             {
-                lThread.UnSubscribeToError(callback);
+                lThread.UnSubscribeToMessage(callback);
             }
         }
 
