@@ -33,9 +33,10 @@ namespace Updater
         }
 
         private readonly string _binDir = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly string _libDir = AppDomain.CurrentDomain.BaseDirectory + "..\\lib";
+        // Path.Combine adds the separator that Mono's mono-service host leaves off BaseDirectory.
+        private readonly string _libDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\lib");
         private string _origFileBackup;
-        private readonly string _updateDir = AppDomain.CurrentDomain.BaseDirectory + "..\\updates";
+        private readonly string _updateDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\updates");
         private readonly ILog log = LogManager.GetLogger(typeof(UpdateChecker));
 
         public bool CheckFailure()

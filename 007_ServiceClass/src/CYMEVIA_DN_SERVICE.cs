@@ -80,9 +80,10 @@ namespace ServiceClass
             pmi.WindowStyle = ProcessWindowStyle.Hidden;
             pmi.CreateNoWindow = true;
             pmi.UseShellExecute = false;
-            pmi.FileName = AppDomain.CurrentDomain.BaseDirectory + "..\\jre\\bin\\javaw.exe";
+            // Path.Combine adds the separator that Mono's mono-service host leaves off BaseDirectory.
+            pmi.FileName = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\jre\\bin\\javaw.exe");
             pmi.Arguments = "-Xms256m -Xmx256m -cp .\\lib\\* com.galvalor.secure.SecureMailFrame";
-            pmi.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory + "..\\";
+            pmi.WorkingDirectory = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..\\");
             PROCESS_CYMEVIA_UPDATE.StartInfo = pmi;
             CYMEVIA_REPORT_SENDER_FILE_PATH = AppDomain.CurrentDomain.BaseDirectory + System.IO.Path.DirectorySeparatorChar + "../caltevia.ssf";
             CYMEVIA_SERVICE_DOWNLOADING_FILE = AppDomain.CurrentDomain.BaseDirectory + System.IO.Path.DirectorySeparatorChar + "../service_downloading";
@@ -132,8 +133,9 @@ namespace ServiceClass
 
         private void CheckSavePath(bool logEvent = true)
         {
-            // When ForceUserSavePath is set, only the base SavePath plus each username is checked;
-            // otherwise every setting whose key starts with SavePath is checked as a full path.
+            // When ForceUserSavePath is set, only <SavePath>_<username> is checked for each user, the
+            // folders SecureMailSession writes to; otherwise every setting whose key starts with
+            // SavePath is checked as a full path.
             bool forceUserSave = bool.Parse((string)settingsFile["ForceUserSavePath"] ?? "false");
             FailedToSaveReports = false;
 
@@ -157,7 +159,7 @@ namespace ServiceClass
                 string username = (string)settingsFile["Username"];
                 string savePathBase = (string)settingsFile["SavePath"];
 
-                if (!CanWriteToDir(savePathBase + username))
+                if (!CanWriteToDir(savePathBase + "_" + username))
                 {
                     FailedToSaveReports = true;
                 }
@@ -168,7 +170,7 @@ namespace ServiceClass
                     var multiUserList = new MultiUserParser(multiUserStringRaw);
                     foreach (Hashtable hash in multiUserList)
                     {
-                        if (!CanWriteToDir(savePathBase + (string)hash["username"]))
+                        if (!CanWriteToDir(savePathBase + "_" + (string)hash["username"]))
                         {
                             FailedToSaveReports = true;
                         }

@@ -9,9 +9,8 @@ namespace Security.Tests
     public class UpdateTests
     {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        // The same joins as UpdateFile's, whether or not the base folder ends in a separator.
-        static readonly string Lib = Bin + "..\\lib";
-        static readonly string Updates = Bin + "..\\updates";
+        static readonly string Lib = Path.Combine(Bin, "..", "lib");
+        static readonly string Updates = Path.Combine(Bin, "..", "updates");
         const string OldSha = "54b75693b072c8794dbf741d72b0d67db31edf6b";
         const string NewSha = "7ae7aa59d72a71b5068b7fa4ad6128d9532d3345";
 
