@@ -58,9 +58,21 @@ namespace Security.Tests
             return File.ReadAllText(Path.Combine(Repo, "stubs", "sample", "plain", name));
         }
 
+        public void StopServer()
+        {
+            mStub.Stop();
+        }
+
         public void Dispose()
         {
             mStub.Stop();
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+            }
         }
 
         private static void Copy(string from, string to)

@@ -78,7 +78,7 @@ namespace Security.Tests
             using (var env = new SampleEnv())
             {
                 var session = Session(env, "alice", "alicepass");
-                env.Dispose();
+                env.StopServer();
                 Assert.False(session.SendOutBoxMsgs().Result);
                 Assert.False(session.SendHL7Acks().Result);
                 Assert.True(File.Exists(env.InstallPath("outbox", "note.txt")));
