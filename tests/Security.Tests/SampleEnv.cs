@@ -66,6 +66,8 @@ namespace Security.Tests
         public void Dispose()
         {
             mStub.Stop();
+            // SecureMailSession keeps its log file name for the whole process.
+            AppDomain.CurrentDomain.SetData("LogFile", null);
             try
             {
                 Directory.Delete(Root, true);
