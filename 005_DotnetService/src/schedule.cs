@@ -39,21 +39,18 @@ namespace Dotnet_Service
             try
             {
                 // String Paths
-                // BaseDirectory ends with a separator on Windows; Mono's mono-service host leaves
-                // it off, so it is added here when missing.
-                string lBaseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
-                PATHTO_CYMEVIA_UPDATE_EXE_FILE = lBaseDir + @"SecureMailCLI.exe";
-                // The base ends with a separator, so each path is a plain concatenation and
-                // "..\" points one folder up. For example, C:\App\bin\ gives
+                PATHTO_CYMEVIA_UPDATE_EXE_FILE = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SecureMailCLI.exe");
+                // Path.Combine adds the separator that Mono's mono-service host leaves off
+                // BaseDirectory, so "..\" points one folder up. For example, C:\App\bin\ gives
                 // C:\App\bin\..\lockfile, that is C:\App\lockfile. The tool path above stays in
                 // BaseDirectory itself.
-                PATHTO_CYMEVIA_LOCKFILE_FILE = lBaseDir + @"..\" + @"lockfile";
-                PATHTO_SERVICE_CONFIG_FILE = lBaseDir + @"..\" + @"service.cfg";
-                PATHTO_CYMEVIA_SECURE_CFG_FILE = lBaseDir + @"..\" + @"secure.cfg";
-                CYMEVIA_SERVICE_FAIL_FILE_PATH = lBaseDir + @"..\" + @"svf.deleteme";
-                PATHTO_CYMEVIA_SEQ_CFG_FILE = lBaseDir + @"..\" + @"sequence.cfg";
-                PATHTO_CYMEVIA_UNC_CFG_FILE = lBaseDir + @"..\" + @"unc.cfg";
-                CYMEVIA_MANUAL_DL = lBaseDir + @"..\" + @"DELETEME";
+                PATHTO_CYMEVIA_LOCKFILE_FILE = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"lockfile");
+                PATHTO_SERVICE_CONFIG_FILE = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"service.cfg");
+                PATHTO_CYMEVIA_SECURE_CFG_FILE = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"secure.cfg");
+                CYMEVIA_SERVICE_FAIL_FILE_PATH = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"svf.deleteme");
+                PATHTO_CYMEVIA_SEQ_CFG_FILE = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"sequence.cfg");
+                PATHTO_CYMEVIA_UNC_CFG_FILE = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"unc.cfg");
+                CYMEVIA_MANUAL_DL = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"..\" + @"DELETEME");
 
                 service.SetValues(PATHTO_CYMEVIA_UPDATE_EXE_FILE, 
                     PATHTO_CYMEVIA_LOCKFILE_FILE, 
