@@ -18,6 +18,7 @@ namespace SecureMailLib
             cmd.Connection.Open();
             cmd.CommandText = "CREATE TABLE IF NOT EXISTS hl7exports (identifier TEXT PRIMARY KEY, date_stamp INTEGER, performed_date TEXT, provider TEXT, patient TEXT, requester TEXT, exams TEXT, received INTEGER, received_time INTEGER)";
             cmd.ExecuteNonQuery();
+            cmd.Dispose();
         }
 
         public void Close()
@@ -37,6 +38,7 @@ namespace SecureMailLib
             cmd.Parameters.AddWithValue("@identifier", identifier);
             cmd.Prepare();
             cmd.ExecuteNonQuery();
+            cmd.Dispose();
         }
 
         public void CreateRecord(string identifier, string performed_date, string provider,
@@ -58,6 +60,7 @@ namespace SecureMailLib
             cmd.Parameters.AddWithValue("@requester", requester);
             cmd.Prepare();
             cmd.ExecuteNonQuery();
+            cmd.Dispose();
         }
 
 

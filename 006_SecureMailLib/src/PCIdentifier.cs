@@ -24,7 +24,7 @@ namespace SecureMailLib
                 String sProcessorID = "";
                 foreach (ManagementObject obj in coll)
                 {
-                    sProcessorID = obj["ProcessorId"].ToString();
+                    sProcessorID = Convert.ToString(obj["ProcessorId"]);
                     break;
                 }
 

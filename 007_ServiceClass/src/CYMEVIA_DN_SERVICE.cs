@@ -136,7 +136,9 @@ namespace ServiceClass
             // When ForceUserSavePath is set, only <SavePath>_<username> is checked for each user, the
             // folders SecureMailSession writes to; otherwise every setting whose key starts with
             // SavePath is checked as a full path.
-            bool forceUserSave = bool.Parse((string)settingsFile["ForceUserSavePath"] ?? "false");
+            // "1" and "0" are read like "true" and "false", as SecureMailSession reads them.
+            string forceUserSetting = (string)settingsFile["ForceUserSavePath"] ?? "false";
+            bool forceUserSave = forceUserSetting == "1" || (forceUserSetting != "0" && bool.Parse(forceUserSetting));
             FailedToSaveReports = false;
 
             //Remove Failure File if it exists

@@ -1,7 +1,11 @@
 using System;
 using System.IO;
+using System.Text;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
 using SecureMailConfiguration;
 using SecureMailLib;
+using SecureMailLib.encryption;
 using SecureMailLib.ReportMetaParsers;
 using SecureMailLib.sessions;
 using Xunit;
@@ -57,6 +61,16 @@ namespace Security.Tests
                 File.WriteAllText(env.InstallPath("reports", "PM100 SMITH, John 01-12-2026 CT Chest.PIT"), "older");
                 // bob's report is not encrypted to alice's key.
                 File.Copy(env.ServerPath("mailbox", "bob", "2"), env.ServerPath("mailbox", "alice", "5"));
+                // A report to alice whose ciphertext changed in transit: one byte of the report text.
+                string sent = new BouncyCastleCrypt(null, null).Encrypt(File.ReadAllText(env.InstallPath("pgp", "alice_public.asc")), SampleEnv.Plain("report.pit"));
+                var packets = new MemoryStream();
+                PgpUtilities.GetDecoderStream(new MemoryStream(Encoding.ASCII.GetBytes(sent))).CopyTo(packets);
+                byte[] altered = packets.ToArray();
+                altered[altered.Length - 60] ^= 1;
+                var armored = new MemoryStream();
+                using (var armor = new ArmoredOutputStream(armored))
+                    armor.Write(altered, 0, altered.Length);
+                File.WriteAllText(env.ServerPath("mailbox", "alice", "7"), "Subject: pgp encrypted patient report\nMessage-Id: <t@x>\nFrom: radiology\n\n" + Encoding.ASCII.GetString(armored.ToArray()));
 
                 new SecureMailSession(env.SecureCfg, env.SequenceCfg).StartSessions().Wait();
 
@@ -65,6 +79,7 @@ namespace Security.Tests
                 Assert.Contains("quid=1|client: ", status);
                 Assert.Contains("already exists [haven't imported for a while?]", status);
                 Assert.Contains("fuid=5|Failed decryption", status);
+                Assert.Contains("fuid=7|Failed decryption", status);
                 Assert.Contains("baderror=", status);
                 Assert.True(File.Exists(env.ServerPath("mailbox", "alice", "1")));
                 Assert.True(File.Exists(env.InstallPath("reports_bob", "PM200 BROWN^Mary 20261201113000 XR Left Wrist.HL7")));

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Logger;
 using SecureMailConfiguration;
 using SecureMailLib;
@@ -140,24 +139,20 @@ namespace Security.Tests
             {
                 string unknown = env.InstallPath("hl7export", "ORU0002.hl7");
                 File.WriteAllText(unknown, "MSH|^~\\&|PMS1|Alice Clinic|RIS|NOWHERE|20261201||ORU^R01|2|P|2.3|\n");
-                var session = Session(env, "alice", "alicepass");
-                session.SendExports().Wait();
-
-                Assert.True(File.Exists(unknown));
-                Assert.Contains("Unable to find provider: NOWHERE for HL7 Message: ORU0002.hl7", File.ReadAllText(env.InstallPath("lastrun_service.log")));
-
                 // No receiving facility: the folder's name is the provider. The same file name
-                // sent again a second later gets a new id, so both sends are logged.
-                File.Delete(unknown);
+                // sent twice in one pass gets an id each; a name with no extension is sent too.
                 string folder = env.InstallPath("hl7export", "BOBCLINIC");
                 Directory.CreateDirectory(folder);
                 File.WriteAllText(Path.Combine(folder, "ORU0001.hl7"), "MSH|^~\\&|PMS1|Alice Clinic|RIS||20261201||ORU^R01|3|P|2.3|\n");
-                Thread.Sleep(1100);
+                File.Copy(env.InstallPath("hl7export", "ORU0001.hl7"), env.InstallPath("hl7export", "ORU0003"));
+                var session = Session(env, "alice", "alicepass");
                 session.SendExports().Wait();
 
-                Assert.Empty(Directory.GetFiles(env.InstallPath("hl7export"), "*", SearchOption.AllDirectories));
+                Assert.Equal(new[] { unknown }, Directory.GetFiles(env.InstallPath("hl7export"), "*", SearchOption.AllDirectories));
+                Assert.Contains("Unable to find provider: NOWHERE for HL7 Message: ORU0002.hl7", File.ReadAllText(env.InstallPath("lastrun_service.log")));
                 Assert.Equal(2, Rows(env.InstallPath("senthl7.db")).Count(r => r[0].StartsWith("~R.ORU0001.")));
-                Assert.Equal(2, Subjects(env, "bob").Count(s => s == "Subject: PGP Encrypted HL7 Message"));
+                Assert.Single(Rows(env.InstallPath("senthl7.db")), r => r[0].StartsWith("~R.ORU0003."));
+                Assert.Equal(3, Subjects(env, "bob").Count(s => s == "Subject: PGP Encrypted HL7 Message"));
             }
         }
 

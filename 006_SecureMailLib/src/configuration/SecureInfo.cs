@@ -148,7 +148,7 @@ namespace SecureMailLib.configuration
         /// Backup server values are separate from the main server values and are paired with
         /// BACKUP_SERVER_SUPPORT, which is false by default.
         /// </summary>
-        public static string BACKUP_HTTPOP_URL = "http://mail-backup.galvalor.example/pop.php";
+        public static string BACKUP_HTTPOP_URL = "https://mail-backup.galvalor.example/pop.php";
         public static string BACKUP_PROXYHOST = "mail-backup.galvalor.example";
         public static int BACKUP_PROXYPORT = 80;
         public static string BACKUP_POPHOST = "mail-backup.galvalor.example";

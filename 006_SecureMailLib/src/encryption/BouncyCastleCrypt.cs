@@ -192,6 +192,12 @@ namespace SecureMailLib.encryption
                     rData = new StreamReader(((PgpLiteralData)message).GetInputStream()).ReadToEnd();
                 }
 
+                // A message that carries an integrity packet is refused when it does not match.
+                if (cryptData.IsIntegrityProtected() && !cryptData.Verify())
+                {
+                    throw new PgpException("message failed integrity check");
+                }
+
             }
             finally
             {

@@ -79,7 +79,9 @@ namespace SecureMailLib.sessions
 	            mProxyUser = (string)settingsFile["ProxyUsername"] ?? "";
 	            mProxyPass = SimpleScramble.Scrambler((string) settingsFile["ProxyPassword"] ?? "",
 	                false);
-	            int.TryParse((string)settingsFile["ProxyPort"], out mProxyPort);
+	            // A missing or unreadable ProxyPort keeps the HTTP default, 80.
+	            if (!int.TryParse((string)settingsFile["ProxyPort"], out mProxyPort))
+	                mProxyPort = 80;
 
 	            var proxyServerUrl = string.Format("http://{0}", (string)settingsFile["ProxyHost"]);
 	            // Port 80 is the HTTP default, so it is left out of the proxy URL.
@@ -268,8 +270,9 @@ namespace SecureMailLib.sessions
                     mProviderCache.Add(provider, stProviderUser);
                     UpdateOutput(9, "Got User: " + stProviderUser + " for provider: " + provider);
 				} 
-				catch (Exception) 
+				catch (Exception e) 
 				{
+					LogError(e.ToString());
 				}
 			}
 			// The server's not-found text is mapped to null, so callers only test for null.
@@ -332,9 +335,9 @@ namespace SecureMailLib.sessions
 						stRadiologyProvider = Path.GetFileName(stFolder);
 					}
 					string stMessageSubject = "PGP Encrypted HL7 Message";
-					// The last extension is dropped, e.g. "ORU123.hl7" gives "ORU123".
-					string stMessageFilename = Path.GetFileName (file).Substring (0,Path.GetFileName (file).LastIndexOf (".", StringComparison.Ordinal));
-					string stTimeStamp = DateTime.Now.ToString("yyyyMMddHHmmssSS");
+					// The last extension, if any, is dropped, e.g. "ORU123.hl7" gives "ORU123".
+					string stMessageFilename = Path.GetFileNameWithoutExtension (file);
+					string stTimeStamp = DateTime.Now.ToString("yyyyMMddHHmmssfff");
                     string stMessageID = "~R." + stMessageFilename + "." + stTimeStamp;
 
                     UpdateOutput (1, "Receiving public key for " + stRadiologyProvider);
@@ -545,8 +548,14 @@ namespace SecureMailLib.sessions
             // The database is opened and closed again for each record.
             var stFilename = mBaseDir + Path.DirectorySeparatorChar + SecureInfo.SENT_HL7_LOG_DB;
             var mDataBase = new Database(stFilename);
-            mDataBase.CreateRecord(identifier, performedDate, provider, patient, exams, requester);
-            mDataBase.Close();
+            try
+            {
+                mDataBase.CreateRecord(identifier, performedDate, provider, patient, exams, requester);
+            }
+            finally
+            {
+                mDataBase.Close();
+            }
         }
         
 		public async Task<bool> DownloadMessages(int batchSize, bool firstBatch)
@@ -669,10 +678,11 @@ namespace SecureMailLib.sessions
                                     if (receipt.GetOriginalMsgId.IndexOf("<~H", StringComparison.Ordinal) == 0)
                                     {
                                         mExportedHash[messageId] = "Exported";
+                                        Database db = null;
                                         try
                                         {
                                             var filename = mBaseDir + Path.DirectorySeparatorChar + SecureInfo.SENT_HL7_LOG_DB;
-                                            var db = new Database(filename);
+                                            db = new Database(filename);
                                             // Ack is being sent for original message
                                             var returnReceiptMessage = "~H." + receipt.GetUniqueID + "." +
                                                                        receipt.GetDateStamp;
@@ -680,7 +690,7 @@ namespace SecureMailLib.sessions
                                             long nTimeDisplayed;
                                             if (!long.TryParse(receipt.GetDateDisplayed, out nTimeDisplayed))
                                             {
-                                                long.TryParse(DateTime.Now.ToString("yyyyMMddHHmmssSS"), out nTimeDisplayed);
+                                                long.TryParse(DateTime.Now.ToString("yyyyMMddHHmmss"), out nTimeDisplayed);
                                             }
 
                                             db.SetReceived(returnReceiptMessage,nTimeDisplayed);
@@ -690,6 +700,10 @@ namespace SecureMailLib.sessions
                                         {
                                             LogError ("Error updating db with hl7 received message");
                                             LogError (e.ToString ());
+                                        }
+                                        finally
+                                        {
+                                            db?.Close ();
                                         }
                                     }
                                     else

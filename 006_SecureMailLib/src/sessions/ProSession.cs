@@ -133,6 +133,7 @@ namespace SecureMailLib.sessions
             mStoreHashFileName = mQueueDir + SecureInfo.STOREFILE;
 
             mOutBox = mBaseDir + SecureInfo.OUTBOXDIR + Path.DirectorySeparatorChar;
+            mReceiptDir = mBaseDir + SecureInfo.RECEIPT_DIR_NAME + Path.DirectorySeparatorChar;
 
 
             mPGPDir = mBaseDir + SecureInfo.CRYPTODIR + Path.DirectorySeparatorChar;

@@ -198,7 +198,7 @@ namespace SecureMailLib.sessions
 
         private void SetTransport(String transportMethod)
         {
-            if (transportMethod.ToLower() == "httpop")
+            if (transportMethod?.ToLower() == "httpop")
             {
                 mTransport = HTTPOP;
                 mSettingsFile.CheckSettings(DEFSET + "|" + HTTPOPSET);
@@ -216,7 +216,9 @@ namespace SecureMailLib.sessions
                 String lMulitpleUsers = (String)mSettingsFile["MultipleUsers"];
                 MultiUserParser lMultiParser = null;
 
-                bool lForceUserSavePath = bool.Parse((String)mSettingsFile["ForceUserSavePath"] ?? "false");
+                // "1" and "0" are read like "true" and "false", as for the other flags.
+                String lForceUserSetting = (String)mSettingsFile["ForceUserSavePath"] ?? "false";
+                bool lForceUserSavePath = lForceUserSetting == "1" || (lForceUserSetting != "0" && bool.Parse(lForceUserSetting));
 
                 if (lForceUserSavePath)
                 {
