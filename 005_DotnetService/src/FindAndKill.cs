@@ -22,41 +22,41 @@ namespace Dotnet_Service
             Process[] processes = Process.GetProcesses();
             foreach (Process proc in processes)
             {
-                // A process must pass both the name prefix and the description check. A name
-                // starting with "UpdateQ" also passes the "Update" check below, and
-                // "SecureMailUpdated" passes the "SecureMail" one, so one process can be handled
-                // twice.
+                // A process must pass both the name prefix and the description check; one with no
+                // description passes none. A name starting with "UpdateQ" or "SecureMailUpdated"
+                // is checked once, not again under "Update" or "SecureMail", so a process killed
+                // by the first check is not read again.
                 if (proc.ProcessName.StartsWith("UpdateQ"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
-                if (proc.ProcessName.StartsWith("Update"))
+                else if (proc.ProcessName.StartsWith("Update"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
                 if (proc.ProcessName.StartsWith("Wizard"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
                 if (proc.ProcessName.StartsWith("SecureMailUpdated"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
-                if (proc.ProcessName.StartsWith("SecureMail"))
+                else if (proc.ProcessName.StartsWith("SecureMail"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
@@ -111,35 +111,35 @@ namespace Dotnet_Service
             {
                 if (proc.ProcessName.StartsWith("UpdateQ"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
-                if (proc.ProcessName.StartsWith("Update"))
+                else if (proc.ProcessName.StartsWith("Update"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
                 if (proc.ProcessName.StartsWith("Wizard"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
                 if (proc.ProcessName.StartsWith("SecureMailUpdated"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }
                 }
-                if (proc.ProcessName.StartsWith("SecureMail"))
+                else if (proc.ProcessName.StartsWith("SecureMail"))
                 {
-                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription.Contains("LaunchAnywhere"))
+                    if (FileVersionInfo.GetVersionInfo(proc.MainModule.FileName).FileDescription?.Contains("LaunchAnywhere") == true)
                     {
                         KillCalteviaTree(proc.Id.ToString());
                     }

@@ -66,9 +66,10 @@ namespace Dotnet_Service
             }
             catch (Exception ex)
             {
-                // Errors are logged, not rethrown, so the service still reports as started when
-                // setup fails.
+                // Errors are logged, then rethrown, so the service manager is told that the start
+                // failed.
                 service.LogEvent(ex.ToString());
+                throw;
             }
         }
         protected override void OnStop()

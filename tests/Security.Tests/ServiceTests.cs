@@ -96,6 +96,30 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void KillCalteviaPassesOverAnUpdaterWithNoFileDescriptionAndDeletesTheLockFile()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string lockfile = Path.Combine(dir, "lockfile");
+            File.WriteAllText(lockfile, "");
+            File.Copy("/bin/sleep", Path.Combine(dir, "UpdateQtest"));
+            var updater = Process.Start(new ProcessStartInfo(Path.Combine(dir, "UpdateQtest"), "30") { UseShellExecute = false });
+            try
+            {
+                WaitFor(() => Process.GetProcessById(updater.Id).ProcessName == "UpdateQtest");
+                Dotnet_Service.FindAndKill.KillCaltevia();
+                Dotnet_Service.FindAndKill.KillCaltevia(lockfile);
+                Assert.False(File.Exists(lockfile));
+                Assert.False(updater.HasExited);
+            }
+            finally
+            {
+                updater.Kill();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void KillCalteviaTreeEndsTheProcessItIsGiven()
         {
             foreach (Action<string> kill in new Action<string>[] { FindAndKill.KillCalteviaTree, Dotnet_Service.FindAndKill.KillCalteviaTree })
