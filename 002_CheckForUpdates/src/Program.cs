@@ -8,9 +8,9 @@ namespace CheckForUpdates
     {
         public static void Main(string[] args)
         {
-            // Relative path resolves against the current working directory, not the executable
-            // folder.
-            UpdateChecker checker = new UpdateChecker("..\\secure.cfg");
+            // The settings file lies one folder above the executable's folder, wherever the
+            // program is started from.
+            UpdateChecker checker = new UpdateChecker(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "..\\secure.cfg"));
             // Blocking Wait keeps the process alive until the asynchronous check completes.
             checker.CheckForUpdates().Wait();
         }

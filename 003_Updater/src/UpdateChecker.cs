@@ -31,8 +31,9 @@ namespace Updater
             {
                 var proxyUsername = (string)SettingsFile["ProxyUsername"] ?? "";
                 var proxyPassword = ProxyConfig.Scrambler((string)SettingsFile["ProxyPassword"] ?? "", debug: false);
-                int proxyPort = 80;
-                int.TryParse((string)SettingsFile["ProxyPort"], out proxyPort);
+                int proxyPort;
+                if (!int.TryParse((string)SettingsFile["ProxyPort"], out proxyPort))
+                    proxyPort = 80;
 
                 var proxyAddress = "http://" + (string)SettingsFile["ProxyHost"];
 
@@ -63,7 +64,7 @@ namespace Updater
             string logfileText;
             try
             {
-                logfileText = File.ReadAllText("last_update.log");
+                logfileText = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "last_update.log"));
             }
             catch(Exception ex)
             {

@@ -92,7 +92,9 @@ namespace Updater
             }
             catch (Exception e)
             {
+                // Without the existing file's hash there is no backup name, so it is left alone.
                 log.Error("Unknown Error", e);
+                return false;
             }
 
             return true;
@@ -258,7 +260,7 @@ namespace Updater
 
         private string GetSha1(string FilePath)
         {
-            using (var fs = new FileStream(FilePath, FileMode.Open))
+            using (var fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read))
                 using ( var bs = new BufferedStream(fs))
                     using (var sha = new SHA1CryptoServiceProvider())
                     {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Updater;
@@ -36,14 +37,17 @@ namespace Security.Tests
         {
             using (var env = new SampleEnv())
             {
-                string installed = Installed("SampleLib.dll");
+                foreach (string file in Directory.GetFiles(Path.Combine(SampleEnv.Repo, "install", "bin")))
+                    System.IO.File.Copy(file, env.InstallPath("bin", Path.GetFileName(file)));
                 System.IO.File.Copy(Path.Combine(SampleEnv.Repo, "stubs", "sample", "updates", "bad-signature.json"), env.ServerPath("updates", "alice.json"));
-                Environment.CurrentDirectory = Bin;
 
-                new UpdateChecker(env.SecureCfg).CheckForUpdates().Wait();
+                // Started from another folder: the program still finds the install's settings.
+                var start = new ProcessStartInfo("mono", env.InstallPath("bin", "CheckForUpdates.exe")) { UseShellExecute = false, WorkingDirectory = env.Root };
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                Process.Start(start).WaitForExit();
 
-                Assert.Equal("library build 1\n", System.IO.File.ReadAllText(installed));
-                Assert.False(System.IO.File.Exists(Path.Combine(Updates, NewSha)));
+                Assert.Equal(System.IO.File.ReadAllText(Path.Combine(SampleEnv.Repo, "stubs", "sample", "install", "lib", "SampleLib.dll")), System.IO.File.ReadAllText(env.InstallPath("lib", "SampleLib.dll")));
+                Assert.False(System.IO.File.Exists(env.InstallPath("updates", NewSha)));
                 var log = JObject.Parse(System.IO.File.ReadAllText(env.ServerPath("updates", "logs", "alice.json")));
                 Assert.False((bool)log["success"]);
                 Assert.Contains("FAILS PGP VERIFICATION", (string)log["log"]);
@@ -54,12 +58,18 @@ namespace Security.Tests
         [Fact]
         public void ShouldUpdateOnlyAMissingOrChangedBinOrLibFileThatMayBeReplaced()
         {
-            Installed("Same.dll");
+            string same = Installed("Same.dll");
             Assert.True(File("Missing.dll", NewSha).ShouldUpdate());
             Assert.False(File("Same.dll", OldSha.ToUpper()).ShouldUpdate());
             Assert.False(File("Same.dll", NewSha, replace: false).ShouldUpdate());
             Assert.False(File("Same.dll", NewSha, type: "doc").ShouldUpdate());
             Assert.True(File("Same.dll", NewSha).ShouldUpdate());
+            // A running binary can still be hashed; a file that cannot be read at all is left
+            // alone, as it has no hash to name its backup.
+            using (new FileStream(same, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(File("Same.dll", NewSha).ShouldUpdate());
+            using (new FileStream(same, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(File("Same.dll", NewSha).ShouldUpdate());
         }
 
         [Fact]
