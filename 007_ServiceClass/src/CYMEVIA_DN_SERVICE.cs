@@ -136,9 +136,7 @@ namespace ServiceClass
             // When ForceUserSavePath is set, only <SavePath>_<username> is checked for each user, the
             // folders SecureMailSession writes to; otherwise every setting whose key starts with
             // SavePath is checked as a full path.
-            // "1" and "0" are read like "true" and "false", as SecureMailSession reads them.
-            string forceUserSetting = (string)settingsFile["ForceUserSavePath"] ?? "false";
-            bool forceUserSave = forceUserSetting == "1" || (forceUserSetting != "0" && bool.Parse(forceUserSetting));
+            bool forceUserSave = settingsFile.ShouldForceUserSavePath();
             FailedToSaveReports = false;
 
             //Remove Failure File if it exists

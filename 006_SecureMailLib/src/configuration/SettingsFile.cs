@@ -127,6 +127,16 @@ namespace SecureMailConfiguration
             return lValue == "1" || lValue.Equals("true", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>
+        /// "1" and "0" are read like "true" and "false", as for the other flags; any other value
+        /// throws FormatException.
+        /// </summary>
+        public bool ShouldForceUserSavePath()
+        {
+            String lValue = (String)mSettings["ForceUserSavePath"] ?? "false";
+            return lValue == "1" || (lValue != "0" && bool.Parse(lValue));
+        }
+
         private static bool EndsWithContinuation(String line)
         {
             int lCount = 0;

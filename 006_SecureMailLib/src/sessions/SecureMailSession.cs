@@ -216,9 +216,7 @@ namespace SecureMailLib.sessions
                 String lMulitpleUsers = (String)mSettingsFile["MultipleUsers"];
                 MultiUserParser lMultiParser = null;
 
-                // "1" and "0" are read like "true" and "false", as for the other flags.
-                String lForceUserSetting = (String)mSettingsFile["ForceUserSavePath"] ?? "false";
-                bool lForceUserSavePath = lForceUserSetting == "1" || (lForceUserSetting != "0" && bool.Parse(lForceUserSetting));
+                bool lForceUserSavePath = mSettingsFile.ShouldForceUserSavePath();
 
                 if (lForceUserSavePath)
                 {
