@@ -49,9 +49,9 @@ namespace SecureMailLib
                 sProcessorID = sProcessorID + mac;
                 // The digest is SHA-512: 64 bytes give 128 hex characters, of which the first 20
                 // are kept.
-                SHA512CryptoServiceProvider sha256 = new SHA512CryptoServiceProvider();
+                SHA512CryptoServiceProvider sha512 = new SHA512CryptoServiceProvider();
                 var data = Encoding.ASCII.GetBytes(sProcessorID);
-                String hashInfo = BitConverter.ToString(sha256.ComputeHash(data)).Replace("-", "").ToLower();
+                String hashInfo = BitConverter.ToString(sha512.ComputeHash(data)).Replace("-", "").ToLower();
                 if (string.IsNullOrEmpty(hashInfo))
                     return hashInfo;
 
