@@ -66,33 +66,33 @@ namespace SecureMailLib.sessions
         public void SubscribeToMessagers(IMessageSubscriber callback)
         {
 
-            foreach(HttpopSession lThread in httpPopSessions)
+            foreach(HttpopSession lSession in httpPopSessions)
             {
-                lThread.SubscribeToMessage(callback);
+                lSession.SubscribeToMessage(callback);
             }
         }
 
         public void SubscribeToErrors(IMessageSubscriber callback)
         {
-            foreach(HttpopSession lThread in httpPopSessions)
+            foreach(HttpopSession lSession in httpPopSessions)
             {
-                lThread.SubscribeToError(callback);
+                lSession.SubscribeToError(callback);
             }
         }
 
         public void UnSubscribeToErrors(IMessageSubscriber callback)
         {
-            foreach(HttpopSession lThread in httpPopSessions)
+            foreach(HttpopSession lSession in httpPopSessions)
             {
-                lThread.UnSubscribeToError(callback);
+                lSession.UnSubscribeToError(callback);
             }
         }
 
         public void UnSubscribeToMessagers(IMessageSubscriber callback)
         {
-            foreach (HttpopSession lThread in httpPopSessions)
+            foreach (HttpopSession lSession in httpPopSessions)
             {
-                lThread.UnSubscribeToMessage(callback);
+                lSession.UnSubscribeToMessage(callback);
             }
         }
 
