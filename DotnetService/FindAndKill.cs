@@ -75,11 +75,11 @@ namespace Dotnet_Service
         /// <summary>
         /// Determines Process children and kills tree
         /// </summary>
-        /// <param name="args">String, process ID</param>
-        public static void KillCalteviaTree(string args)
+        /// <param name="processId">String, process ID</param>
+        public static void KillCalteviaTree(string processId)
         {
             // The ID arrives as text and is parsed back; a non-numeric string throws here.
-            Process parentProcess = Process.GetProcessById(Int32.Parse(args));
+            Process parentProcess = Process.GetProcessById(Int32.Parse(processId));
 
             if (parentProcess != null)
             {

@@ -97,9 +97,9 @@ namespace ServiceClass
         /// The argument is a process id in decimal text. GetProcessById throws if that process is
         /// gone, and the caller's catch absorbs it.
         /// </summary>
-        public static void KillCalteviaTree(string args)
+        public static void KillCalteviaTree(string processId)
         {
-            Process process = Process.GetProcessById(int.Parse(args));
+            Process process = Process.GetProcessById(int.Parse(processId));
             if (process != null)
             {
                 List<Process> list = new List<Process>();
