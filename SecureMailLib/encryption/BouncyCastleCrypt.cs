@@ -22,7 +22,7 @@ namespace SecureMailLib.encryption
             using (Stream input = new MemoryStream(Encoding.ASCII.GetBytes(publicKeyStr)))
             using (Stream decoderStream = PgpUtilities.GetDecoderStream(input))
             {
-                foreach (PgpPublicKeyRing keyRing in (IEnumerable)new PgpPublicKeyRingBundle(decoderStream).GetKeyRings())
+                foreach (PgpPublicKeyRing keyRing in new PgpPublicKeyRingBundle(decoderStream).GetKeyRings())
                 {
                     PgpPublicKey pgpPublicKey = keyRing.GetPublicKeys()
                         .Cast<PgpPublicKey>()
@@ -41,7 +41,7 @@ namespace SecureMailLib.encryption
             using (Stream input = File.OpenRead(privateKeyPath))
                 using (Stream decoderStream = PgpUtilities.GetDecoderStream(input))
                 {
-                    foreach (PgpSecretKeyRing keyRing in (IEnumerable)new PgpSecretKeyRingBundle(decoderStream).GetKeyRings())
+                    foreach (PgpSecretKeyRing keyRing in new PgpSecretKeyRingBundle(decoderStream).GetKeyRings())
                     {
                         PgpSecretKey pgpSecretKey = keyRing.GetSecretKeys()
                             .Cast<PgpSecretKey>()
