@@ -6,15 +6,13 @@ namespace ServiceClass
     {
         public static string GetXmlData(string NodeData)
         {
-            string value;
             XmlDocument XD = new XmlDocument();
             XD.XmlResolver = null;
             // The config.xml path is relative, so it resolves against the current working
             // directory and not the executable folder. The XmlResolver set to null stops external
             // entities from being resolved.
             XD.Load("config.xml");
-            value = XD.SelectSingleNode(NodeData).InnerText;
-            return value;
+            return XD.SelectSingleNode(NodeData).InnerText;
         }
 
         public static void SaveXMLData(string NodeData, string Data)
