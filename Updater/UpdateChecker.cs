@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using log4net;
 using SecureMailConfiguration;
+using SecureMailLib.configuration;
 
 namespace Updater
 {
@@ -33,7 +34,7 @@ namespace Updater
                 var proxyPassword = ProxyConfig.Scrambler((string)SettingsFile["ProxyPassword"] ?? "", debug: false);
                 int proxyPort;
                 if (!int.TryParse((string)SettingsFile["ProxyPort"], out proxyPort))
-                    proxyPort = 80;
+                    proxyPort = SecureInfo.DEF_PROXYPORT;
 
                 var proxyAddress = "http://" + (string)SettingsFile["ProxyHost"];
 

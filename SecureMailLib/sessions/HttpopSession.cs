@@ -56,7 +56,7 @@ namespace SecureMailLib.sessions
 	    private string mProxyHost = "";
 	    private string mProxyUser = "";
 	    private string mProxyPass = "";
-	    private int mProxyPort = 80;
+	    private int mProxyPort = SecureInfo.DEF_PROXYPORT;
 
     public HttpopSession(string httpPopURL,string username, string password, string baseDir, string exportDir, string hl7AckDir, int sequenceNum, SettingsFile settingsFile)
             : base(baseDir, exportDir, hl7AckDir, sequenceNum, username)
@@ -79,9 +79,9 @@ namespace SecureMailLib.sessions
 	            mProxyUser = (string)settingsFile["ProxyUsername"] ?? "";
 	            mProxyPass = SimpleScramble.Scrambler((string) settingsFile["ProxyPassword"] ?? "",
 	                false);
-	            // A missing or unreadable ProxyPort keeps the HTTP default, 80.
+	            // A missing or unreadable ProxyPort keeps the default, DEF_PROXYPORT.
 	            if (!int.TryParse((string)settingsFile["ProxyPort"], out mProxyPort))
-	                mProxyPort = 80;
+	                mProxyPort = SecureInfo.DEF_PROXYPORT;
 
 	            var proxyServerUrl = string.Format("http://{0}", (string)settingsFile["ProxyHost"]);
 	            // Port 80 is the HTTP default, so it is left out of the proxy URL.
