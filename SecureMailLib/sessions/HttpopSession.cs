@@ -218,7 +218,7 @@ namespace SecureMailLib.sessions
         private void PopulateDnldPostStrings(string idName, Hashtable hash, List<KeyValuePair<string,string>> postValues, int batchSize)
         {
             int index = 0;
-            var mKeyRemoveList = new List<Object>();
+            var keyRemoveList = new List<Object>();
             // Hashtable order is unspecified, so which ids land in a batch is arbitrary. Keys are
             // collected here and removed after the loop because removing from a Hashtable while
             // enumerating it throws. For example, five ids with batchSize 2 post two ids and leave
@@ -229,9 +229,9 @@ namespace SecureMailLib.sessions
                     break;
                 postValues.Add(new KeyValuePair<string,string>(idName, message.Key.ToString()));
                 index++;
-                mKeyRemoveList.Add(message.Key);
+                keyRemoveList.Add(message.Key);
             }
-            foreach (Object key in mKeyRemoveList)
+            foreach (Object key in keyRemoveList)
                 hash.Remove(key);
         }
 
@@ -547,14 +547,14 @@ namespace SecureMailLib.sessions
         {
             // The database is opened and closed again for each record.
             var stFilename = mBaseDir + Path.DirectorySeparatorChar + SecureInfo.SENT_HL7_LOG_DB;
-            var mDataBase = new Database(stFilename);
+            var db = new Database(stFilename);
             try
             {
-                mDataBase.CreateRecord(identifier, performedDate, provider, patient, exams, requester);
+                db.CreateRecord(identifier, performedDate, provider, patient, exams, requester);
             }
             finally
             {
-                mDataBase.Close();
+                db.Close();
             }
         }
         
